@@ -12,7 +12,7 @@ namespace RalvaTor
 {
     public static class LauncherCore
     {
-        public const string BaseUrl = "https://game-launcher.example";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("RALVATOR_URL") ?? "https://game-launcher.example";
 
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
