@@ -255,6 +255,7 @@ namespace RalvaTor
             Dictionary<string, object> m = Manifest();
 
             progress(0, "Installing Java 21...");
+            Directory.CreateDirectory(root);
             string zip = Path.Combine(root, "jre.zip");
             Download(BaseUrl + "/api/launcher/" + m["jre"], zip, null, token);
             CheckSha1(zip, m, "jreSha1");
@@ -357,6 +358,7 @@ namespace RalvaTor
             // or one that exited with 0, returns normally.
             if (p.WaitForExit(8000) && p.ExitCode != 0)
             {
+                p.WaitForExit(); // lets the last lines of stderr arrive
                 string err;
                 lock (stderr) { err = stderr.ToString().Trim(); }
                 // Keeps the error text to at most 400 characters.
