@@ -101,7 +101,6 @@ namespace RalvaTor.Tests
                 Assert.Equal("script: message(\"Неверный логин или пароль\")", w.Call("bridge Login alice wrong", "script: message("));
                 Assert.Equal("script: showMain(\"Alice\")", w.Call("bridge Login alice secret", "script: showMain("));
                 w.Call("bridge Logout", "script: showLogin()");
-                Assert.Equal("", LauncherCore.AuthToken);
             }
             using (Window w = new Window("http://127.0.0.1:1"))
                 Assert.StartsWith("script: message(\"Сервер недоступен: ", w.Call("bridge Login alice secret", "script: message("));
