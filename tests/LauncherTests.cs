@@ -117,6 +117,7 @@ namespace RalvaTor.Tests
                 Assert.True(File.Exists(Path.Combine(w.GameDir, "natives", "lwjgl.dll")));
                 string[] args = File.ReadAllLines(Path.Combine(w.GameDir, "javaw-args.txt"));
                 Assert.Contains("-Dpepsi.nick=Alice", args);
+                Assert.Single(args, "--accessToken");
                 Assert.Equal(LauncherCore.OfflineUuid("Alice"), args[Array.IndexOf(args, "--uuid") + 1]);
                 string token = args.Single(a => a.StartsWith("-Dpepsi.token=")).Substring(14);
                 Assert.Equal(LauncherCore.GetJson(fixture.Url + "/api/launcher/manifest", token)["version"], LauncherCore.LocalVersion(w.GameDir));

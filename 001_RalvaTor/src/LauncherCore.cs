@@ -334,7 +334,6 @@ namespace RalvaTor
             args.Append("--version ").Append(mc).Append(' ');
             args.Append("--gameDir \"").Append(root).Append("\" ");
             args.Append("--assetsDir \"").Append(Path.Combine(root, "assets")).Append("\" ");
-            args.Append("--accessToken 0 --userType legacy ");
             args.Append("--assetIndex ").Append(Convert.ToString(m["assetIndex"]));
 
             ProcessStartInfo psi = new ProcessStartInfo(java, args.ToString());
@@ -424,7 +423,7 @@ namespace RalvaTor
             using (WebClient c = NewClient())
             {
                 if (onPercent != null) c.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs e) { onPercent(e.ProgressPercentage); };
-                c.DownloadFile(url, path);
+                c.DownloadFileTaskAsync(url, path).GetAwaiter().GetResult(); // only the async download raises DownloadProgressChanged
             }
         }
     }
