@@ -307,9 +307,8 @@ namespace RalvaTor
             string mc = Convert.ToString(m["mcVersion"]);
 
             // -cp из клиентского jar'а и всех библиотек
-            string classpath = Path.Combine(root, "versions", mc, mc + ".jar");
             StringBuilder cp = new StringBuilder();
-            cp.Append(classpath);
+            cp.Append(Path.Combine(root, "versions", mc, mc + ".jar"));
             // The classpath separator is ';'. The client jar comes first, then every jar under
             // libraries at any depth. This throws if libraries does not exist.
             foreach (string jar in Directory.GetFiles(Path.Combine(root, "libraries"), "*.jar", SearchOption.AllDirectories))
